@@ -64,7 +64,12 @@ static class Program
 
     internal static void OpenBrowser()
     {
-        Process.Start(new ProcessStartInfo(AppUrl) { UseShellExecute = true });
+        // Mono before 6.12 throws on a shell-executed URL before it reaches its xdg-open fallback,
+        // so on Unix the desktop's opener is started directly.
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+            Process.Start(new ProcessStartInfo("xdg-open", AppUrl) { UseShellExecute = false });
+        else
+            Process.Start(new ProcessStartInfo(AppUrl) { UseShellExecute = true });
     }
 
     internal static bool IsHealthy()
