@@ -210,9 +210,10 @@ sealed class WorkbookContext : ApplicationContext
         if (!StartEngine())
         {
             tray.Visible = false;
-            // ExitThread inside the constructor ends the message loop as soon as Application.Run
-            // starts it. The return skips opening the browser.
-            ExitThread();
+            // Application.Run subscribes to ThreadExit only after this constructor, so the thread is
+            // ended from the hidden form's Load, once the message loop runs. The return skips
+            // opening the browser.
+            MainForm.Load += (s, e) => ExitThread();
             return;
         }
         Program.OpenBrowser();
