@@ -52,7 +52,7 @@ public class EngineTests : IDisposable
     // manager asks it, with a WM_DELETE_WINDOW message; xdotool finds the form by its title.
     void CloseHiddenForm()
     {
-        var search = Process.Start(new ProcessStartInfo("xdotool", "search --name \"^Job Profit Workbook$\"")
+        var search = Process.Start(new ProcessStartInfo("xdotool", "search --name \"^" + new HiddenMainForm().Text + "$\"")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true
@@ -84,7 +84,7 @@ public class EngineTests : IDisposable
         Assert.Contains("PORT=3847", env);
         Assert.Contains("JOBPROFIT_LICENSING=1", env);
         Assert.Contains("JOBPROFIT_LICENSE_URL=http://localhost:9/licence", env);
-        Assert.Contains(env, v => v.StartsWith("DATA_DIR=") && v.EndsWith(Path.Combine("JobProfitWorkbook", "data")));
+        Assert.Contains(env, v => v.StartsWith("DATA_DIR=" + Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)));
 
         CloseHiddenForm();
         Assert.True(engine.WaitForExit(5000));
