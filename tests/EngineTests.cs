@@ -11,9 +11,9 @@ using Xunit;
 public class EngineTests : IDisposable
 {
     const string AppUrl = "http://127.0.0.1:3847/";
-    readonly string appDir = AppDomain.CurrentDomain.BaseDirectory;
+    static readonly string appDir = AppDomain.CurrentDomain.BaseDirectory;
+    static readonly string enginePath = Path.Combine(appDir, "runtime", "JobProfitEngine.exe");
     readonly string browserLog = Path.GetTempFileName();
-    readonly string enginePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtime", "JobProfitEngine.exe");
     Process launcher;
 
     public void Dispose()
