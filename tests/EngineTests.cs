@@ -31,12 +31,17 @@ public class EngineTests : IDisposable
         return Process.GetProcessesByName("JobProfitEngine").Where(p => p.MainModule.FileName == enginePath).ToArray();
     }
 
-    void Launch()
+    void StartLauncher()
     {
         var psi = new ProcessStartInfo("mono", "WorkbookLauncher.exe") { WorkingDirectory = appDir, UseShellExecute = false };
         psi.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(appDir, "../../../../stubs")) + ":" + psi.EnvironmentVariables["PATH"];
         psi.EnvironmentVariables["BROWSER_LOG"] = browserLog;
         launcher = Process.Start(psi);
+    }
+
+    void Launch()
+    {
+        StartLauncher();
         for (int i = 0; i < 80 && !File.ReadAllText(browserLog).Contains(AppUrl); i++)
             Thread.Sleep(250);
         Assert.Equal(AppUrl + "\n", File.ReadAllText(browserLog));
@@ -48,11 +53,12 @@ public class EngineTests : IDisposable
     [DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, long window, bool propagate, long mask, long[] ev);
     [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
 
-    // The tray's Exit closes the hidden form. Here the form is asked to close the way a window
-    // manager asks it, with a WM_DELETE_WINDOW message; xdotool finds the form by its title.
+    // The tray's Exit closes the hidden form. Here the form, or the error box that shares its
+    // title, is asked to close the way a window manager asks it, with a WM_DELETE_WINDOW message;
+    // xdotool waits for the window and finds it by its title.
     void CloseHiddenForm()
     {
-        var search = Process.Start(new ProcessStartInfo("xdotool", "search --name \"^" + new HiddenMainForm().Text + "$\"")
+        var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --name \"^" + new HiddenMainForm().Text + "$\"")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true
@@ -116,5 +122,22 @@ public class EngineTests : IDisposable
 
         CloseHiddenForm();
         Assert.True(leftover.WaitForExit(5000));
+    }
+
+    [Fact]
+    public void AFailedStartEndsTheLauncherOnceItsErrorIsClosed()
+    {
+        string script = Path.Combine(appDir, "server.js");
+        File.Move(script, script + ".away");
+        try
+        {
+            StartLauncher();
+            CloseHiddenForm();
+        }
+        finally
+        {
+            File.Move(script + ".away", script);
+        }
+        Assert.Equal("", File.ReadAllText(browserLog));
     }
 }
