@@ -48,6 +48,21 @@ public class EngineTests : IDisposable
         Assert.True(Program.IsHealthy());
     }
 
+    // The script is put back even when the run fails, so the other tests still find it.
+    void WithoutEngineScript(Action run)
+    {
+        string script = Path.Combine(appDir, "server.js");
+        File.Move(script, script + ".away");
+        try
+        {
+            run();
+        }
+        finally
+        {
+            File.Move(script + ".away", script);
+        }
+    }
+
     [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
     [DllImport("libX11.so.6")] static extern long XInternAtom(IntPtr display, string name, bool onlyIfExists);
     [DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, long window, bool propagate, long mask, long[] ev);
@@ -108,16 +123,7 @@ public class EngineTests : IDisposable
 
         // Without server.js the launcher cannot start an engine of its own: it shows an error
         // instead of opening the browser, unless it reuses the leftover engine.
-        string script = Path.Combine(appDir, "server.js");
-        File.Move(script, script + ".away");
-        try
-        {
-            Launch();
-        }
-        finally
-        {
-            File.Move(script + ".away", script);
-        }
+        WithoutEngineScript(Launch);
         Assert.Equal(leftover.Id, Engines().Single().Id);
 
         CloseHiddenForm();
@@ -127,17 +133,11 @@ public class EngineTests : IDisposable
     [Fact]
     public void AFailedStartEndsTheLauncherOnceItsErrorIsClosed()
     {
-        string script = Path.Combine(appDir, "server.js");
-        File.Move(script, script + ".away");
-        try
+        WithoutEngineScript(() =>
         {
             StartLauncher();
             CloseHiddenForm();
-        }
-        finally
-        {
-            File.Move(script + ".away", script);
-        }
+        });
         Assert.Equal("", File.ReadAllText(browserLog));
     }
 }
