@@ -30,9 +30,9 @@ static class Program
                 Environment.Exit(3);
                 return;
             }
-            string mid = MachineId() ?? "";
-            File.WriteAllText(outPath, mid);
-            Environment.Exit(mid.Length == 0 ? 2 : 0);
+            string machineId = MachineId() ?? "";
+            File.WriteAllText(outPath, machineId);
+            Environment.Exit(machineId.Length == 0 ? 2 : 0);
             return;
         }
 
@@ -134,12 +134,12 @@ static class Program
 
     internal static string MachineId()
     {
-        string mg = ReadWindowsMachineGuid();
-        if (!IsUsableWindowsMachineGuid(mg))
+        string guid = ReadWindowsMachineGuid();
+        if (!IsUsableWindowsMachineGuid(guid))
             return null;
         // The fixed prefix keeps this hash distinct from other hashes of the same MachineGuid.
         // SHA-256 gives 32 bytes, so the result is always 64 lowercase hex characters.
-        var input = Encoding.UTF8.GetBytes("JobProfitWorkbook|v1|" + mg);
+        var input = Encoding.UTF8.GetBytes("JobProfitWorkbook|v1|" + guid);
         using (var sha = SHA256.Create())
         {
             byte[] hash = sha.ComputeHash(input);
