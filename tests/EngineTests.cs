@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
 
-// Both tests use the launcher's fixed port, so they share one class and never run at once. The
+// These tests use the launcher's fixed port, so they share one class and never run at once. The
 // launcher runs as a user runs it: its built exe under mono, with the stand-ins of stubs/ on PATH.
 public class EngineTests : IDisposable
 {
@@ -71,7 +71,7 @@ public class EngineTests : IDisposable
     // The tray's Exit closes the hidden form. Here the form, or the error box that shares its
     // title, is asked to close the way a window manager asks it, with a WM_DELETE_WINDOW message;
     // xdotool waits for the window and finds it by its title.
-    void CloseHiddenForm()
+    void CloseLauncherWindow()
     {
         var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --name \"^" + new HiddenMainForm().Text + "$\"")
         {
@@ -107,7 +107,7 @@ public class EngineTests : IDisposable
         Assert.Contains("JOBPROFIT_LICENSE_URL=http://localhost:9/licence", env);
         Assert.Contains(env, v => v.StartsWith("DATA_DIR=" + Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)));
 
-        CloseHiddenForm();
+        CloseLauncherWindow();
         Assert.True(engine.WaitForExit(5000));
     }
 
@@ -126,7 +126,7 @@ public class EngineTests : IDisposable
         WithoutEngineScript(Launch);
         Assert.Equal(leftover.Id, Engines().Single().Id);
 
-        CloseHiddenForm();
+        CloseLauncherWindow();
         Assert.True(leftover.WaitForExit(5000));
     }
 
@@ -136,7 +136,7 @@ public class EngineTests : IDisposable
         WithoutEngineScript(() =>
         {
             StartLauncher();
-            CloseHiddenForm();
+            CloseLauncherWindow();
         });
         Assert.Equal("", File.ReadAllText(browserLog));
     }
